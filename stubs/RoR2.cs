@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 
 namespace RoR2
 {
-	public enum BodyIndex { None = -1 }
+	public enum BodyIndex { }
 
 	public class ResourceAvailability
 	{
