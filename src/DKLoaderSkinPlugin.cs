@@ -162,7 +162,7 @@ namespace DKLoaderSkin
 
 				var skin = ScriptableObject.CreateInstance<SkinDef>();
 
-				TryCatchThrow("Icon", () => skin.icon = assetBundle!.LoadAsset<Sprite>($"Assets\\SkinMods\\DKLoaderSkin\\Icons\\DKModDefIcon.png"));
+				TryCatchThrow("Icon", () => skin.icon = assetBundle!.LoadAsset<Sprite>("Assets\\SkinMods\\DKLoaderSkin\\Icons\\DKModDefIcon.png"));
 
 				skin.name = skinName;
 				skin.nameToken = "GARBENEX_SKIN_DKMODDEF_NAME";
@@ -276,7 +276,7 @@ namespace DKLoaderSkin
 
 				var skin = ScriptableObject.CreateInstance<SkinDef>();
 
-				TryCatchThrow("Icon", () => skin.icon = assetBundle!.LoadAsset<Sprite>($"Assets\\SkinMods\\DKLoaderSkin\\Icons\\DKBlackIcon.png"));
+				TryCatchThrow("Icon", () => skin.icon = assetBundle!.LoadAsset<Sprite>("Assets\\SkinMods\\DKLoaderSkin\\Icons\\DKBlackIcon.png"));
 
 				skin.name = skinName;
 				skin.nameToken = "GARBENEX_SKIN_DKBLACK_NAME";
